@@ -1,0 +1,10 @@
+namespace JalvoTia.Core.Models;
+
+/// <summary>
+/// Outgoing is declared first and so is the default value of a CallDirection field.
+/// </summary>
+public enum CallDirection
+{
+    Outgoing,
+    Incoming,
+}

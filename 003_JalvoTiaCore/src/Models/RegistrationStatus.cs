@@ -1,0 +1,13 @@
+namespace JalvoTia.Core.Models;
+
+/// <summary>
+/// Two separate error states split failed credentials from failed connections.
+/// </summary>
+public enum RegistrationStatus
+{
+    Disconnected,
+    Registering,
+    Connected,
+    AuthenticationError,
+    ConnectionError,
+}
