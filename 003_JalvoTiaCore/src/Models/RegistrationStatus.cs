@@ -10,4 +10,6 @@ public enum RegistrationStatus
     Connected,
     AuthenticationError,
     ConnectionError,
+    /// <summary>Automatic registration is turned off; the user registers on demand.</summary>
+    Manual,
 }

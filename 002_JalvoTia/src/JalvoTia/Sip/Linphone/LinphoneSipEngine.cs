@@ -152,7 +152,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         core.MediaEncryption = LinphoneMapping.ToMediaEncryption(settings.MediaEncryption);
         // Mandatory encryption is requested only when some encryption is chosen; None always
         // yields false.
-        core.MediaEncryptionMandatory = settings.MediaEncryptionMandatory && settings.MediaEncryption != SipMediaEncryption.None;
+        core.MediaEncryptionMandatory = settings.MediaEncryptionMandatory && settings.MediaEncryption != MediaEncryptionMode.None;
 
         ApplyCodecPreference(core, settings.PreferredCodec);
 
@@ -417,10 +417,10 @@ public sealed class LinphoneSipEngine : ISipEngine
         var status = LinphoneMapping.ToRegistrationStatus(state, account.Error, error?.ProtocolCode ?? 0);
         var msg = status switch
         {
-            RegistrationStatus.Registered => "Registrado",
+            RegistrationStatus.Connected => "Registrado",
             RegistrationStatus.Registering => "Registrando…",
-            RegistrationStatus.AuthenticationFailed => $"Usuário ou senha recusados pelo servidor{Code(error)}",
-            RegistrationStatus.ServerUnreachable => $"Falha de conexão com o servidor{Code(error)}",
+            RegistrationStatus.AuthenticationError => $"Usuário ou senha recusados pelo servidor{Code(error)}",
+            RegistrationStatus.ConnectionError => $"Falha de conexão com o servidor{Code(error)}",
             _ => "",
         };
         SetRegistration(new RegistrationSnapshot(status, msg));
