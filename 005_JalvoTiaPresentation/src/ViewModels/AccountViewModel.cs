@@ -68,7 +68,7 @@ public sealed class AccountViewModel : ObservableObject
     public IReadOnlyList<Option<MediaEncryptionMode>> Encryptions { get; } =
     [
         new Option<MediaEncryptionMode>(MediaEncryptionMode.None, "Nenhuma (RTP)"),
-        new Option<MediaEncryptionMode>(MediaEncryptionMode.Sdes, "SRTP (exige TLS)"),
+        new Option<MediaEncryptionMode>(MediaEncryptionMode.Srtp, "SRTP (exige TLS)"),
         new Option<MediaEncryptionMode>(MediaEncryptionMode.Zrtp, "ZRTP"),
     ];
 

@@ -1,3 +1,4 @@
+using JalvoTia.Core.Models;
 using JalvoTia.Core.Services;
 using JalvoTia.Presentation.Mvvm;
 
@@ -27,8 +28,7 @@ public sealed class CallItemViewModel : ObservableObject
 
     private string _title = "";
     /// <summary>
-    /// All state setters are private. This class never assigns these fields after construction, so
-    /// they keep their initial values until code elsewhere in the class updates them.
+    /// All state setters are private; <see cref="Update"/> fills them from the call session.
     /// </summary>
     public string Title { get => _title; private set => Set(ref _title, value); }
 
@@ -68,4 +68,20 @@ public sealed class CallItemViewModel : ObservableObject
     public RelayCommand HoldCommand { get; }
     public RelayCommand MuteCommand { get; }
     public RelayCommand SwitchToCommand { get; }
+
+    /// <summary>Copia o estado da sessão para a linha; a duração conta só depois de conectada.</summary>
+    public void Update(CallSession call, DateTimeOffset now)
+    {
+        Title = call.Title;
+        Number = call.Number;
+        StateText = Formatting.Phase(call.Phase, call.Direction);
+        DurationText = call.ConnectedAt is null ? "" : Formatting.Duration(call.TalkTime(now));
+        IsActive = call.Phase == CallPhase.Active;
+        IsIncoming = call.Phase == CallPhase.Incoming;
+        IsOnHold = call.Phase == CallPhase.OnHold;
+        IsMuted = call.IsMuted;
+        CanHold = call.HasAudioFocus;
+        IsConnected = call.ConnectedAt is not null;
+        IsOutgoingPending = call.Direction == CallDirection.Outgoing && call.Phase is CallPhase.Dialing or CallPhase.Ringing;
+    }
 }

@@ -90,7 +90,7 @@ public sealed class DialerViewModel : ObservableObject
     /// <summary>A chamada em curso sem completar o percurso: discada e ainda tocando no destino.</summary>
     private CallSession? PendingCall =>
         _manager.Calls.LastOrDefault(c => c.Direction == CallDirection.Outgoing &&
-            (c.Phase == CallPhase.Routing || c.Phase == CallPhase.Ringing));
+            (c.Phase == CallPhase.Dialing || c.Phase == CallPhase.Ringing));
 
     public bool HasPendingCall => PendingCall is not null;
 
@@ -111,7 +111,7 @@ public sealed class DialerViewModel : ObservableObject
         if (key.Length != 1 || !"0123456789*#+".Contains(key[0])) return;
         var active = _manager.ActiveCall;
         // Dentro de uma chamada, os toques vão como DTMF (o '+' do zero não tem representação DTMF)
-        if (active is not null && active.Phase == CallPhase.InCall && key[0] != '+')
+        if (active is not null && active.Phase == CallPhase.Active && key[0] != '+')
         {
             try { _manager.SendDtmf(active.CallId, key[0]); }
             catch (Exception ex) { _ui.ShowError(ex.Message); }

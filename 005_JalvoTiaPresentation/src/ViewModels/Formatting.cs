@@ -7,10 +7,10 @@ public static class Formatting
 {
     public static string Registration(RegistrationStatus s) => s switch
     {
-        RegistrationStatus.Registered => "Conectado",
+        RegistrationStatus.Connected => "Conectado",
         RegistrationStatus.Registering => "Registrando",
-        RegistrationStatus.AuthenticationFailed => "Erro de autenticação",
-        RegistrationStatus.ConnectionFailed => "Erro de conexão",
+        RegistrationStatus.AuthenticationError => "Erro de autenticação",
+        RegistrationStatus.ConnectionError => "Erro de conexão",
         _ => "Desconectado",
     };
 
@@ -19,27 +19,27 @@ public static class Formatting
     /// </summary>
     public static string Phase(CallPhase p, CallDirection d) => p switch
     {
-        CallPhase.Routing => "Chamando…",
+        CallPhase.Dialing => "Chamando…",
         CallPhase.Ringing => "Tocando no destino",
-        CallPhase.ExternalInvite => "Chamada recebida",
-        CallPhase.Establishing => "Conectando áudio…",
-        CallPhase.InCall => "Em conversa",
+        CallPhase.Incoming => "Chamada recebida",
+        CallPhase.Connecting => "Conectando áudio…",
+        CallPhase.Active => "Em conversa",
         CallPhase.OnHold => "Em espera",
         CallPhase.HeldByRemote => "Em espera pelo outro lado",
-        CallPhase.Blocked => "Aguarde…",
+        CallPhase.Transitioning => "Aguarde…",
         CallPhase.Ended => "Encerrada",
         CallPhase.Failed => "Falhou",
         _ => "",
     };
 
     /// <summary>
-    /// Completed matches only the two known directions; any other case falls through to "Não
+    /// Answered matches only the two known directions; any other case falls through to "Não
     /// completada".
     /// </summary>
     public static string Outcome(CallOutcome o, CallDirection d) => o switch
     {
-        CallOutcome.Completed when d == CallDirection.Outgoing => "Realizada",
-        CallOutcome.Completed when d == CallDirection.Incoming => "Recebida",
+        CallOutcome.Answered when d == CallDirection.Outgoing => "Realizada",
+        CallOutcome.Answered when d == CallDirection.Incoming => "Recebida",
         CallOutcome.Missed => "Perdida",
         CallOutcome.Rejected => "Recusada",
         CallOutcome.Cancelled => "Cancelada",
@@ -52,12 +52,12 @@ public static class Formatting
     public static string EndReason(CallEndReason r) => r switch
     {
         CallEndReason.Busy => "Ocupado",
-        CallEndReason.Rejected => "Recusada pelo destino",
+        CallEndReason.Declined => "Recusada pelo destino",
         CallEndReason.NotFound => "Número inexistente",
         CallEndReason.NoAnswer => "Não atendida",
-        CallEndReason.NotAcceptable => "Não autorizada pelo servidor",
+        CallEndReason.Unauthorized => "Não autorizada pelo servidor",
         CallEndReason.Unreachable => "Servidor ou destino inalcançável",
-        CallEndReason.OtherError => "Erro na chamada",
+        CallEndReason.Error => "Erro na chamada",
         _ => "",
     };
 

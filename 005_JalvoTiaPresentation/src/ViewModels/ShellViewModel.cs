@@ -127,7 +127,7 @@ public sealed class ShellViewModel : ObservableObject
     public RegistrationStatus RegistrationStatus => Registration.Status;
     public string RegistrationText => Formatting.Registration(Registration.Status);
     public string RegistrationDetail => Registration.Detail;
-    public bool IsRegistered => Registration.Status == RegistrationStatus.Registered;
+    public bool IsRegistered => Registration.Status == RegistrationStatus.Connected;
 
     /// <summary>
     /// With a blank display name the title reads "Ramal · &lt;extension&gt;".
@@ -204,7 +204,7 @@ public sealed class ShellViewModel : ObservableObject
     {
         // Registering counts as on, so a click while an attempt is pending cancels it instead of
         // starting another.
-        if (Registration.Status is RegistrationStatus.Registered or RegistrationStatus.Registering)
+        if (Registration.Status is RegistrationStatus.Connected or RegistrationStatus.Registering)
             _engine.Unregister();
         else
             _engine.Register();
