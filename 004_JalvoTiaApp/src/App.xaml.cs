@@ -72,7 +72,7 @@ public partial class App : Application
                 UserAgentVersion = Version
             });
 
-            IStartupManager startup = new WindowsStartupManager();
+            var startup = new WindowsStartupManager();
             // Repara um "Iniciar com o Windows" apontando para um caminho antigo (ex.: instalação movida).
             try { startup.RepairPathIfEnabled(); } catch (Exception ex) { Debug.WriteLine($"[startup] {ex.Message}"); }
 

@@ -55,9 +55,9 @@ public sealed class RegistrationBrushConverter : IValueConverter
         var key = value is RegistrationStatus status
             ? status switch
             {
-                RegistrationStatus.OnLine => "SuccessBrush",
-                RegistrationStatus.InProgress => "YellowBrush",
-                RegistrationStatus.Rejected or RegistrationStatus.Failed => "DangerBrush",
+                RegistrationStatus.Connected => "SuccessBrush",
+                RegistrationStatus.Registering => "YellowBrush",
+                RegistrationStatus.AuthenticationError or RegistrationStatus.ConnectionError => "DangerBrush",
                 _ => "GrayBrush"
             }
             : "GrayBrush";
