@@ -43,7 +43,7 @@ public sealed class ErrorInfo
         Phrase = phrase;
     }
 
-    public Reason Reason { get; }
+    internal Reason Reason { get; }
     public int ProtocolCode { get; }
     public string Phrase { get; }
 }
@@ -60,7 +60,7 @@ public sealed class Account
         _params = p.Clone();
     }
 
-    public RegistrationState State { get; private set; }
+    private RegistrationState State { get; set; }
     public Reason Error => ErrorInfo?.Reason ?? Reason.None;
     public ErrorInfo? ErrorInfo { get; private set; }
 

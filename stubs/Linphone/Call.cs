@@ -33,8 +33,7 @@ public sealed class Call
         if (State is not (CallState.IncomingReceived or CallState.PushIncomingReceived or CallState.IncomingEarlyMedia))
             throw new LinphoneException("Call is not ringing");
         _core.Log($"SIP/2.0 200 OK\r\nTo: <{Remote}>");
-        SetState(CallState.Connected, "Connected");
-        SetState(CallState.StreamsRunning, "Streams running");
+        Connect();
     }
 
     public void Decline(Reason reason)
@@ -93,8 +92,7 @@ public sealed class Call
     public void RemoteAnswer()
     {
         EnsureLive();
-        SetState(CallState.Connected, "Connected");
-        SetState(CallState.StreamsRunning, "Streams running");
+        Connect();
     }
 
     /// <summary>The far side ends the call: a plain hang-up (Reason.None) or an error with its reason.</summary>
@@ -113,6 +111,12 @@ public sealed class Call
     }
 
     internal void Start(CallState state, string message) => SetState(state, message);
+
+    private void Connect()
+    {
+        SetState(CallState.Connected, "Connected");
+        SetState(CallState.StreamsRunning, "Streams running");
+    }
 
     private void End(Reason reason, string message, CallState state = CallState.End)
     {
