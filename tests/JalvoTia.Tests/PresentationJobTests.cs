@@ -185,9 +185,13 @@ public class PresentationJobTests
         history.ClearCommand.Execute(null);
         Assert.Equal(3, history.Items.Count);
         rig.Ui.ConfirmAnswer = true;
+        var announced = new List<string>();
+        rig.Shell.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
         history.ClearCommand.Execute(null);
         Assert.Empty(history.Items);
         Assert.Empty(rig.History.GetRecent());
+        Assert.Contains(nameof(ShellViewModel.MissedBadge), announced);
+        Assert.Equal("", rig.Shell.MissedBadge);
     }
 
     [Fact]

@@ -54,6 +54,8 @@ public sealed class ShellViewModel : ObservableObject
         Dialer = new DialerViewModel(manager, history, ui, () => _settings);
         History = new HistoryViewModel(history, manager, ui);
         Account = new AccountViewModel(settingsRepo, credentials, engine, ApplySettings, startup);
+        // The rail's badge follows every history reload, a confirmed clear included.
+        History.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(HistoryViewModel.MissedCount)) Raise(nameof(MissedBadge)); };
 
         NavigateCommand = new RelayCommand(p =>
         {
