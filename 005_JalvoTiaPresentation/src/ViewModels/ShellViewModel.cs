@@ -77,7 +77,6 @@ public sealed class ShellViewModel : ObservableObject
         manager.CallEnded += (_, _) =>
         {
             Dialer.ReloadQuickDial();
-            Raise(nameof(MissedBadge));
         };
     }
 
