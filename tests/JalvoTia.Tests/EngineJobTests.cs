@@ -112,6 +112,7 @@ public class EngineJobTests
     public void Registration_registers_goes_manual_unregisters_and_swaps_account()
     {
         using var rig = new EngineRig();
+        Assert.Throws<ArgumentException>(() => rig.Engine.Start(EngineRig.Account with { Server = "pbx local" }, EngineRig.Password));
         var seen = new List<RegistrationStatus>();
         rig.Engine.RegistrationChanged += (_, r) => seen.Add(r.Status);
         rig.Engine.Start(EngineRig.Account, EngineRig.Password);

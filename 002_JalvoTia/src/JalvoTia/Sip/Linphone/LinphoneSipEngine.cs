@@ -111,8 +111,9 @@ public sealed class LinphoneSipEngine : ISipEngine
         if (File.Exists(rootCa)) core.RootCa = rootCa;
 
         // The account is in place before the core starts, so the first registration already uses
-        // these settings.
-        ApplyAccountInternal(settings, password);
+        // these settings. Settings the SDK refuses undo the start, so a retry starts afresh.
+        try { ApplyAccountInternal(settings, password); }
+        catch { Stop(); throw; }
         core.Start();
 
         NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
