@@ -27,6 +27,7 @@ public class CoreRulesTests
         Assert.Equal("<sip:proxy.local;transport=tcp;lr>",
             SipAddressing.BuildOutboundProxyUri(Pbx with { OutboundProxy = "proxy.local", Transport = SipTransport.Tcp }));
         Assert.Equal("<sip:proxy.local:5070;lr>", SipAddressing.BuildOutboundProxyUri(Pbx with { OutboundProxy = "sip:proxy.local:5070" }));
+        Assert.Equal("<sip:proxy.local:5070;lr>", SipAddressing.BuildOutboundProxyUri(Pbx with { OutboundProxy = "<sip:proxy.local:5070>" }));
 
         Assert.Equal("sip:*72%23@pbx.local", SipAddressing.BuildTargetUri("*72#", Pbx));
         Assert.Equal("sip:ana@other.net", SipAddressing.BuildTargetUri("ana@other.net", Pbx));
@@ -63,6 +64,7 @@ public class CoreRulesTests
         var good = Pbx with { OutboundProxy = "sip:[::1]", Transport = SipTransport.Tls, MediaEncryption = MediaEncryptionMode.Srtp };
         Assert.Empty(AccountSettingsValidator.Validate(good, "pw", passwordAlreadyStored: false));
         Assert.Empty(AccountSettingsValidator.Validate(good, "", passwordAlreadyStored: true));
+        Assert.Empty(AccountSettingsValidator.Validate(Pbx with { OutboundProxy = "<sip:proxy.local:5070>", StunServer = "stun:stun.local" }, "pw", false));
     }
 
     [Fact]

@@ -128,6 +128,8 @@ public class PresentationJobTests
 
         var second = rig.Dial("202");
         Assert.True(first.IsOnHold && second.IsActive);
+        rig.Shell.Dialer.KeyCommand.Execute("6");
+        Assert.Equal("", rig.Shell.Dialer.Input);
         first.SwitchToCommand.Execute(null);
         Assert.True(first.IsActive && second.IsOnHold);
         rig.Shell.Calls.HangupAllCommand.Execute(null);
@@ -138,6 +140,7 @@ public class PresentationJobTests
         Assert.Equal("203: Ocupado", rig.Shell.Calls.LastEndedMessage);
         rig.Engine.Stop();
         Assert.Contains("DTMF 5", rig.ReadLog());
+        Assert.Contains("DTMF 6", rig.ReadLog());
     }
 
     [Fact]

@@ -46,8 +46,9 @@ public static class AccountSettingsValidator
 
         if (!string.IsNullOrWhiteSpace(s.OutboundProxy))
         {
-            var proxy = s.OutboundProxy.Trim();
-            // A leading "sip:" is stripped so "sip:host:5060" validates like "host:5060".
+            var proxy = s.OutboundProxy.Trim().Trim('<', '>');
+            // Angle brackets and a leading "sip:" are stripped so "<sip:host:5060>" validates like
+            // "host:5060".
             if (proxy.StartsWith("sip:", StringComparison.OrdinalIgnoreCase)) proxy = proxy[4..];
             var colon = proxy.LastIndexOf(':');
             // A trailing ']' means a bracketed IPv6 literal with no port, so its inner colons are
@@ -78,6 +79,8 @@ public static class AccountSettingsValidator
         if (!string.IsNullOrWhiteSpace(s.StunServer))
         {
             var stun = s.StunServer.Trim();
+            // The "stun:" scheme is stripped so "stun:host:3478" validates like "host:3478".
+            if (stun.StartsWith("stun:", StringComparison.OrdinalIgnoreCase)) stun = stun[5..];
             var colon = stun.LastIndexOf(':');
             // Only a numeric suffix is treated as a port, and its range is not checked here,
             // unlike the proxy port.

@@ -35,8 +35,8 @@ public sealed class CallSession
     internal bool DeclinedLocally { get; set; }
 
     /// <summary>
-    /// Active, on hold and held by the remote side all count as owning the audio line, so
-    /// ActiveCall can return a held call.
+    /// Active, on hold and held by the remote side all count as owning the audio line; ActiveCall
+    /// returns a held call only when none is in conversation.
     /// </summary>
     public bool HasAudioFocus =>
         Phase is CallPhase.Active or CallPhase.OnHold or CallPhase.HeldByRemote;
@@ -79,7 +79,7 @@ public sealed class CallSessionManager : IDisposable
     /// Returns a copy so callers can enumerate while engine events add or remove sessions.
     /// </summary>
     public IReadOnlyList<CallSession> Calls => _calls.ToArray();
-    public CallSession? ActiveCall => _calls.FirstOrDefault(c => c.HasAudioFocus);
+    public CallSession? ActiveCall => _calls.FirstOrDefault(c => c.Phase == CallPhase.Active) ?? _calls.FirstOrDefault(c => c.HasAudioFocus);
     public CallSession? Find(string callId) => _calls.FirstOrDefault(c => c.CallId == callId);
 
     public event EventHandler? CallsChanged;

@@ -116,7 +116,7 @@ public static partial class SipAddressing
     /// </summary>
     public static string? BuildOutboundProxyUri(SipAccountSettings s)
     {
-        var proxy = s.OutboundProxy?.Trim();
+        var proxy = s.OutboundProxy?.Trim().Trim('<', '>');
         if (string.IsNullOrEmpty(proxy)) return null;
 
         // A proxy written with a scheme is used as given, without any transport parameter; a bare
