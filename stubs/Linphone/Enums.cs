@@ -1,4 +1,4 @@
-// Stand-in for the Linphone SDK (see README): the SDK enums that 002_JalvoTia/src/Linphone lacks,
+// Stand-in for the Linphone SDK (see README): the SDK enums that JalvoTia.Sip.Linphone/src/Linphone lacks,
 // with only the members the engine, its mapping and this stand-in use.
 namespace Linphone;
 
