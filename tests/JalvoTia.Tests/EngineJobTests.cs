@@ -1,6 +1,5 @@
 using JalvoTia.Core.Models;
 using JalvoTia.Sip.Linphone;
-using LSPD = Linphone;
 
 namespace JalvoTia.Tests;
 
@@ -37,7 +36,7 @@ public class EngineJobTests
         rig.Core.ReceiveCall("\"Ana\" <sip:300@pbx.local>");
         rig.Manager.Decline(rig.Manager.Calls.Single().CallId);
         rig.Core.ReceiveCall("sip:301@pbx.local");
-        rig.LastRemote.RemoteEnd(LSPD.Reason.None);
+        rig.LastRemote.RemoteEnd(Linphone.Reason.None);
         rig.Core.ReceiveCall("sip:302@pbx.local");
         var call = rig.Manager.Calls.Single();
         rig.Manager.Answer(call.CallId);
@@ -99,7 +98,7 @@ public class EngineJobTests
         rig.StartRegistered();
         var busy = rig.Manager.Dial("201");
         rig.Iterate(2);
-        rig.LastRemote.RemoteEnd(LSPD.Reason.Busy);
+        rig.LastRemote.RemoteEnd(Linphone.Reason.Busy);
         Assert.Equal((CallPhase.Failed, CallEndReason.Busy), (busy.Phase, busy.EndReason));
 
         var cancelled = rig.Manager.Dial("202");
@@ -172,7 +171,7 @@ public class EngineJobTests
         using var rig = new EngineRig();
         rig.StartRegistered(EngineRig.Account with { Transport = SipTransport.Tls, MediaEncryption = MediaEncryptionMode.Srtp });
         rig.Manager.Dial("201");
-        LSPD.LoggingService.Instance.Listener.OnLogMessageWritten!(LSPD.LoggingService.Instance, "app", LSPD.LogLevel.Message,
+        Linphone.LoggingService.Instance.Listener.OnLogMessageWritten!(Linphone.LoggingService.Instance, "app", Linphone.LogLevel.Message,
             $"auth with {EngineRig.Password}");
         rig.Engine.Stop();
 
@@ -188,19 +187,19 @@ public class EngineJobTests
     [Fact]
     public void Mapping_of_registration_failures_and_end_reasons()
     {
-        Assert.Equal(RegistrationStatus.AuthenticationError, LinphoneMapping.ToRegistrationStatus(LSPD.RegistrationState.Failed, LSPD.Reason.None, 401));
-        Assert.Equal(RegistrationStatus.AuthenticationError, LinphoneMapping.ToRegistrationStatus(LSPD.RegistrationState.Failed, LSPD.Reason.Forbidden, 0));
-        Assert.Equal(RegistrationStatus.ConnectionError, LinphoneMapping.ToRegistrationStatus(LSPD.RegistrationState.Failed, LSPD.Reason.IOError, 503));
-        Assert.Equal(RegistrationStatus.Disconnected, LinphoneMapping.ToRegistrationStatus(LSPD.RegistrationState.Cleared, LSPD.Reason.None, 0));
-        Assert.Equal(RegistrationStatus.Disconnected, LinphoneMapping.ToRegistrationStatus(LSPD.RegistrationState.None, LSPD.Reason.None, 0));
+        Assert.Equal(RegistrationStatus.AuthenticationError, LinphoneMapping.ToRegistrationStatus(Linphone.RegistrationState.Failed, Linphone.Reason.None, 401));
+        Assert.Equal(RegistrationStatus.AuthenticationError, LinphoneMapping.ToRegistrationStatus(Linphone.RegistrationState.Failed, Linphone.Reason.Forbidden, 0));
+        Assert.Equal(RegistrationStatus.ConnectionError, LinphoneMapping.ToRegistrationStatus(Linphone.RegistrationState.Failed, Linphone.Reason.IOError, 503));
+        Assert.Equal(RegistrationStatus.Disconnected, LinphoneMapping.ToRegistrationStatus(Linphone.RegistrationState.Cleared, Linphone.Reason.None, 0));
+        Assert.Equal(RegistrationStatus.Disconnected, LinphoneMapping.ToRegistrationStatus(Linphone.RegistrationState.None, Linphone.Reason.None, 0));
 
-        Assert.Equal(CallEndReason.Normal, LinphoneMapping.ToEndReason(LSPD.Reason.None, LSPD.CallState.End));
-        Assert.Equal(CallEndReason.Error, LinphoneMapping.ToEndReason(LSPD.Reason.None, LSPD.CallState.Error));
-        Assert.Equal(CallEndReason.NoAnswer, LinphoneMapping.ToEndReason(LSPD.Reason.NotAnswered, LSPD.CallState.Error));
-        Assert.Equal(CallEndReason.Unauthorized, LinphoneMapping.ToEndReason(LSPD.Reason.Unauthorized, LSPD.CallState.Error));
-        Assert.Equal(CallEndReason.Unreachable, LinphoneMapping.ToEndReason(LSPD.Reason.IOError, LSPD.CallState.Error));
-        Assert.Equal(CallEndReason.NotFound, LinphoneMapping.ToEndReason(LSPD.Reason.NotFound, LSPD.CallState.Error));
-        Assert.Equal(CallEndReason.Declined, LinphoneMapping.ToEndReason(LSPD.Reason.Declined, LSPD.CallState.End));
+        Assert.Equal(CallEndReason.Normal, LinphoneMapping.ToEndReason(Linphone.Reason.None, Linphone.CallState.End));
+        Assert.Equal(CallEndReason.Error, LinphoneMapping.ToEndReason(Linphone.Reason.None, Linphone.CallState.Error));
+        Assert.Equal(CallEndReason.NoAnswer, LinphoneMapping.ToEndReason(Linphone.Reason.NotAnswered, Linphone.CallState.Error));
+        Assert.Equal(CallEndReason.Unauthorized, LinphoneMapping.ToEndReason(Linphone.Reason.Unauthorized, Linphone.CallState.Error));
+        Assert.Equal(CallEndReason.Unreachable, LinphoneMapping.ToEndReason(Linphone.Reason.IOError, Linphone.CallState.Error));
+        Assert.Equal(CallEndReason.NotFound, LinphoneMapping.ToEndReason(Linphone.Reason.NotFound, Linphone.CallState.Error));
+        Assert.Equal(CallEndReason.Declined, LinphoneMapping.ToEndReason(Linphone.Reason.Declined, Linphone.CallState.End));
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using JalvoTia.Core.Models;
 using JalvoTia.Presentation.ViewModels;
-using LSPD = Linphone;
 
 namespace JalvoTia.Tests;
 
@@ -136,7 +135,7 @@ public class PresentationJobTests
         Assert.Empty(rig.Shell.Calls.Items);
 
         rig.Dial("203", answered: false);
-        rig.LastRemote.RemoteEnd(LSPD.Reason.Busy);
+        rig.LastRemote.RemoteEnd(Linphone.Reason.Busy);
         Assert.Equal("203: Ocupado", rig.Shell.Calls.LastEndedMessage);
         rig.Engine.Stop();
         Assert.Contains("DTMF 5", rig.ReadLog());
@@ -169,7 +168,7 @@ public class PresentationJobTests
     {
         using var rig = new ShellRig().Started();
         rig.Core.ReceiveCall("\"Ana\" <sip:300@pbx.local>");
-        rig.LastRemote.RemoteEnd(LSPD.Reason.None);
+        rig.LastRemote.RemoteEnd(Linphone.Reason.None);
         rig.Dial("201");
         rig.Shell.Calls.HangupAllCommand.Execute(null);
         Assert.Equal("1", rig.Shell.MissedBadge);

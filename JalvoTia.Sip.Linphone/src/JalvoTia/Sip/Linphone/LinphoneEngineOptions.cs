@@ -1,6 +1,7 @@
-using LSPD = Linphone;
-
 namespace JalvoTia.Sip.Linphone;
+
+// Inside this namespace a bare "Linphone" means JalvoTia.Sip.Linphone; the alias names the SDK.
+using Linphone = global::Linphone;
 
 /// <summary>
 /// Where the engine keeps the SDK's data and logs, and how it introduces itself.
@@ -13,7 +14,7 @@ public sealed record LinphoneEngineOptions
     /// <summary>Folder holding the SDK's share/ and lib/ resources; the app's own by default.</summary>
     public string AppBaseDirectory { get; init; } = AppContext.BaseDirectory;
     public string UserAgentName { get; init; } = "JalvoTia Softphone";
-    public LSPD.LogLevel LogLevel { get; init; } = LSPD.LogLevel.Message;
+    public Linphone.LogLevel LogLevel { get; init; } = Linphone.LogLevel.Message;
     /// <summary>The same limit CallSessionManager uses by default.</summary>
     public int MaxCalls { get; init; } = 8;
 }

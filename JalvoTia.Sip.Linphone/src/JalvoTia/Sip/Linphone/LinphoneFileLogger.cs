@@ -1,7 +1,9 @@
 using JalvoTia.Core.Services;
-using LSPD = Linphone;
 
 namespace JalvoTia.Sip.Linphone;
+
+// Inside this namespace a bare "Linphone" means JalvoTia.Sip.Linphone; the alias names the SDK.
+using Linphone = global::Linphone;
 
 /// <summary>
 /// Writes the SDK's log messages to a daily file in the log folder, masked by LogSanitizer (with
@@ -23,7 +25,7 @@ public sealed class LinphoneFileLogger : IDisposable
     }
 
     /// <summary>Fits LoggingService's listener (OnLogMessageWritten).</summary>
-    public void OnLog(LSPD.LoggingService service, string domain, LSPD.LogLevel level, string message)
+    public void OnLog(Linphone.LoggingService service, string domain, Linphone.LogLevel level, string message)
     {
         var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {domain}: {LogSanitizer.Sanitize(message, _knownSecrets())}";
         lock (_gate) _writer?.WriteLine(line);

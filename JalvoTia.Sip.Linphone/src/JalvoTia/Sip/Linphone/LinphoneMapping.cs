@@ -1,7 +1,9 @@
 using JalvoTia.Core.Models;
-using LSPD = Linphone;
 
 namespace JalvoTia.Sip.Linphone;
+
+// Inside this namespace a bare "Linphone" means JalvoTia.Sip.Linphone; the alias names the SDK.
+using Linphone = global::Linphone;
 
 /// <summary>Translations between the SDK's types and the domain's.</summary>
 public static class LinphoneMapping
@@ -9,56 +11,56 @@ public static class LinphoneMapping
     /// <summary>Gain used for a volume of zero (silence), and the floor below which gain reads as zero.</summary>
     private const float SilenceDb = -60f;
 
-    public static LSPD.MediaEncryption ToMediaEncryption(MediaEncryptionMode mode) => mode switch
+    public static Linphone.MediaEncryption ToMediaEncryption(MediaEncryptionMode mode) => mode switch
     {
-        MediaEncryptionMode.Srtp => LSPD.MediaEncryption.SRTP,
-        MediaEncryptionMode.Zrtp => LSPD.MediaEncryption.ZRTP,
-        _ => LSPD.MediaEncryption.None,
+        MediaEncryptionMode.Srtp => Linphone.MediaEncryption.SRTP,
+        MediaEncryptionMode.Zrtp => Linphone.MediaEncryption.ZRTP,
+        _ => Linphone.MediaEncryption.None,
     };
 
-    public static LSPD.TransportType ToTransport(SipTransport transport) => transport switch
+    public static Linphone.TransportType ToTransport(SipTransport transport) => transport switch
     {
-        SipTransport.Tcp => LSPD.TransportType.Tcp,
-        SipTransport.Tls => LSPD.TransportType.Tls,
-        _ => LSPD.TransportType.Udp,
+        SipTransport.Tcp => Linphone.TransportType.Tcp,
+        SipTransport.Tls => Linphone.TransportType.Tls,
+        _ => Linphone.TransportType.Udp,
     };
 
     /// <summary>Null for the SDK states the domain does not show (Idle, Released, updates…).</summary>
-    public static CallPhase? ToPhase(LSPD.CallState state) => state switch
+    public static CallPhase? ToPhase(Linphone.CallState state) => state switch
     {
-        LSPD.CallState.OutgoingInit or LSPD.CallState.OutgoingProgress => CallPhase.Dialing,
-        LSPD.CallState.OutgoingRinging or LSPD.CallState.OutgoingEarlyMedia => CallPhase.Ringing,
-        LSPD.CallState.IncomingReceived or LSPD.CallState.PushIncomingReceived or LSPD.CallState.IncomingEarlyMedia => CallPhase.Incoming,
-        LSPD.CallState.Connected => CallPhase.Connecting,
-        LSPD.CallState.StreamsRunning => CallPhase.Active,
-        LSPD.CallState.Paused => CallPhase.OnHold,
-        LSPD.CallState.PausedByRemote => CallPhase.HeldByRemote,
-        LSPD.CallState.Pausing or LSPD.CallState.Resuming => CallPhase.Transitioning,
-        LSPD.CallState.End => CallPhase.Ended,
-        LSPD.CallState.Error => CallPhase.Failed,
+        Linphone.CallState.OutgoingInit or Linphone.CallState.OutgoingProgress => CallPhase.Dialing,
+        Linphone.CallState.OutgoingRinging or Linphone.CallState.OutgoingEarlyMedia => CallPhase.Ringing,
+        Linphone.CallState.IncomingReceived or Linphone.CallState.PushIncomingReceived or Linphone.CallState.IncomingEarlyMedia => CallPhase.Incoming,
+        Linphone.CallState.Connected => CallPhase.Connecting,
+        Linphone.CallState.StreamsRunning => CallPhase.Active,
+        Linphone.CallState.Paused => CallPhase.OnHold,
+        Linphone.CallState.PausedByRemote => CallPhase.HeldByRemote,
+        Linphone.CallState.Pausing or Linphone.CallState.Resuming => CallPhase.Transitioning,
+        Linphone.CallState.End => CallPhase.Ended,
+        Linphone.CallState.Error => CallPhase.Failed,
         _ => null,
     };
 
     /// <summary>A plain end without a reason is Normal; an error without a known reason is Error.</summary>
-    public static CallEndReason ToEndReason(LSPD.Reason reason, LSPD.CallState state) => reason switch
+    public static CallEndReason ToEndReason(Linphone.Reason reason, Linphone.CallState state) => reason switch
     {
-        LSPD.Reason.Declined => CallEndReason.Declined,
-        LSPD.Reason.Busy => CallEndReason.Busy,
-        LSPD.Reason.NotFound => CallEndReason.NotFound,
-        LSPD.Reason.NotAnswered => CallEndReason.NoAnswer,
-        LSPD.Reason.Unauthorized or LSPD.Reason.Forbidden => CallEndReason.Unauthorized,
-        LSPD.Reason.IOError => CallEndReason.Unreachable,
-        LSPD.Reason.Transferred => CallEndReason.Transferred,
-        _ => state == LSPD.CallState.Error ? CallEndReason.Error : CallEndReason.Normal,
+        Linphone.Reason.Declined => CallEndReason.Declined,
+        Linphone.Reason.Busy => CallEndReason.Busy,
+        Linphone.Reason.NotFound => CallEndReason.NotFound,
+        Linphone.Reason.NotAnswered => CallEndReason.NoAnswer,
+        Linphone.Reason.Unauthorized or Linphone.Reason.Forbidden => CallEndReason.Unauthorized,
+        Linphone.Reason.IOError => CallEndReason.Unreachable,
+        Linphone.Reason.Transferred => CallEndReason.Transferred,
+        _ => state == Linphone.CallState.Error ? CallEndReason.Error : CallEndReason.Normal,
     };
 
-    public static RegistrationStatus ToRegistrationStatus(LSPD.RegistrationState state, LSPD.Reason reason, int protocolCode) => state switch
+    public static RegistrationStatus ToRegistrationStatus(Linphone.RegistrationState state, Linphone.Reason reason, int protocolCode) => state switch
     {
-        LSPD.RegistrationState.Ok => RegistrationStatus.Connected,
-        LSPD.RegistrationState.Progress => RegistrationStatus.Registering,
-        LSPD.RegistrationState.Failed when protocolCode is 401 or 403
-            || reason is LSPD.Reason.Unauthorized or LSPD.Reason.Forbidden => RegistrationStatus.AuthenticationError,
-        LSPD.RegistrationState.Failed => RegistrationStatus.ConnectionError,
+        Linphone.RegistrationState.Ok => RegistrationStatus.Connected,
+        Linphone.RegistrationState.Progress => RegistrationStatus.Registering,
+        Linphone.RegistrationState.Failed when protocolCode is 401 or 403
+            || reason is Linphone.Reason.Unauthorized or Linphone.Reason.Forbidden => RegistrationStatus.AuthenticationError,
+        Linphone.RegistrationState.Failed => RegistrationStatus.ConnectionError,
         _ => RegistrationStatus.Disconnected,
     };
 
@@ -68,7 +70,7 @@ public static class LinphoneMapping
     /// <summary>Linear volume to gain in dB (1 is 0 dB).</summary>
     public static float VolumeToDb(float volume) => volume <= 0f ? SilenceDb : 20f * MathF.Log10(volume);
 
-    public static bool IsHeadsetType(LSPD.AudioDeviceType type) => type is LSPD.AudioDeviceType.Headset
-        or LSPD.AudioDeviceType.Headphones or LSPD.AudioDeviceType.Bluetooth or LSPD.AudioDeviceType.BluetoothA2DP
-        or LSPD.AudioDeviceType.HearingAid;
+    public static bool IsHeadsetType(Linphone.AudioDeviceType type) => type is Linphone.AudioDeviceType.Headset
+        or Linphone.AudioDeviceType.Headphones or Linphone.AudioDeviceType.Bluetooth or Linphone.AudioDeviceType.BluetoothA2DP
+        or Linphone.AudioDeviceType.HearingAid;
 }

@@ -2,22 +2,24 @@ using System.Net.NetworkInformation;
 using JalvoTia.Core.Abstractions;
 using JalvoTia.Core.Models;
 using JalvoTia.Core.Services;
-using LSPD = Linphone;
 
 namespace JalvoTia.Sip.Linphone;
+
+// Inside this namespace a bare "Linphone" means JalvoTia.Sip.Linphone; the alias names the SDK.
+using Linphone = global::Linphone;
 
 /// <summary>
 /// Motor SIP sobre o Linphone SDK 5.
 ///
-/// <para>O SDK é single-thread: toda interação com o <c>LSPD.Core</c> acontece na thread da
+/// <para>O SDK é single-thread: toda interação com o <c>Linphone.Core</c> acontece na thread da
 /// aplicação, que chama <see cref="Iterate"/> periodicamente. Os manipuladores são
 /// atribuídos às propriedades do listener do core.</para>
 /// </summary>
 public sealed class LinphoneSipEngine : ISipEngine
 {
     private readonly LinphoneEngineOptions _options;
-    private LSPD.Core? _core;
-    private LSPD.Account? _account;
+    private Linphone.Core? _core;
+    private Linphone.Account? _account;
     private SipAccountSettings _settings = null!;
     /// <summary>
     /// Set from NetworkChange handlers, which run off the application thread, and read and cleared
@@ -31,8 +33,8 @@ public sealed class LinphoneSipEngine : ISipEngine
     /// removes it from both. Calls are keyed by reference, so only the same wrapper object finds
     /// its id.
     /// </summary>
-    private readonly Dictionary<LSPD.Call, string> _idByCall = new(ReferenceEqualityComparer.Instance);
-    private readonly Dictionary<string, LSPD.Call> _callById = new();
+    private readonly Dictionary<Linphone.Call, string> _idByCall = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<string, Linphone.Call> _callById = new();
     /// <summary>
     /// The logger reads this through a lambda, so a password changed by ApplyAccountInternal is
     /// masked from then on without creating a new logger.
@@ -75,11 +77,11 @@ public sealed class LinphoneSipEngine : ISipEngine
         _secretForLogs = password;
         _logger = new LinphoneFileLogger(_options.LogDirectory, () => [_secretForLogs]);
 
-        LSPD.LoggingService.Instance.LogLevel = _options.LogLevel;
+        Linphone.LoggingService.Instance.LogLevel = _options.LogLevel;
         // This listener is process-wide; Stop detaches it before disposing the logger.
-        LSPD.LoggingService.Instance.Listener.OnLogMessageWritten = _logger.OnLog;
+        Linphone.LoggingService.Instance.Listener.OnLogMessageWritten = _logger.OnLog;
 
-        var factory = LSPD.Factory.Instance;
+        var factory = Linphone.Factory.Instance;
         var share = Path.Combine(_options.AppBaseDirectory, "share");
         if (Directory.Exists(share)) factory.TopResourcesDir = share;
         var plugins = Path.Combine(_options.AppBaseDirectory, "lib", "mediastreamer", "plugins");
@@ -172,18 +174,18 @@ public sealed class LinphoneSipEngine : ISipEngine
         var realAuthUser = settings.EffectiveAuthUsername;
         // The separate auth user is passed only when it differs. For example, extension "1001"
         // with auth user "1001" gives null, and with "x1001" gives "x1001".
-        var authInfo = LSPD.Factory.Instance.CreateAuthInfo(
+        var authInfo = Linphone.Factory.Instance.CreateAuthInfo(
             authUser, realAuthUser == authUser ? null : realAuthUser, password,
             null, null, settings.Server.Trim());
         core.AddAuthInfo(authInfo);
 
         var p = core.CreateAccountParams();
         var identity = SipAddressing.BuildIdentity(settings);
-        p.IdentityAddress = LSPD.Factory.Instance.CreateAddress(identity) ?? throw new ArgumentException("Identidade SIP inválida.");
+        p.IdentityAddress = Linphone.Factory.Instance.CreateAddress(identity) ?? throw new ArgumentException("Identidade SIP inválida.");
         // Trim drops only leading and trailing angle brackets, so "<sip:host>" reaches
         // CreateAddress as "sip:host".
         var serverUri = SipAddressing.BuildServerUri(settings).Trim('<', '>');
-        p.ServerAddress = LSPD.Factory.Instance.CreateAddress(serverUri) ?? throw new ArgumentException("Endereço do servidor SIP inválido.");
+        p.ServerAddress = Linphone.Factory.Instance.CreateAddress(serverUri) ?? throw new ArgumentException("Endereço do servidor SIP inválido.");
         p.Transport = LinphoneMapping.ToTransport(settings.Transport);
         p.Expires = settings.RegistrationExpiresSeconds;
         p.RegisterEnabled = settings.AutoRegister;
@@ -194,7 +196,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         // Without an outbound proxy, no route is set on the account.
         if (outboundProxy is not null)
         {
-            var routeAddress = LSPD.Factory.Instance.CreateAddress(outboundProxy.Trim('<', '>'))
+            var routeAddress = Linphone.Factory.Instance.CreateAddress(outboundProxy.Trim('<', '>'))
                                ?? throw new ArgumentException("Proxy de saída inválido.");
             p.RoutesAddresses = [routeAddress];
         }
@@ -231,7 +233,7 @@ public sealed class LinphoneSipEngine : ISipEngine
     /// it; the others keep their relative order. For example, [opus, PCMU, PCMA] with "pcma"
     /// becomes [PCMA, opus, PCMU]. A blank or unknown name leaves the list untouched.
     /// </summary>
-    private static void ApplyCodecPreference(LSPD.Core core, string? preferred)
+    private static void ApplyCodecPreference(Linphone.Core core, string? preferred)
     {
         if (string.IsNullOrWhiteSpace(preferred)) return;
         var all = core.AudioPayloadTypes.ToList();
@@ -271,7 +273,7 @@ public sealed class LinphoneSipEngine : ISipEngine
 
         // A failure while ending calls is swallowed so the core is still stopped and the state
         // reset.
-        try { _core.TerminateAllCalls(); } catch (LSPD.LinphoneException) { }
+        try { _core.TerminateAllCalls(); } catch (Linphone.LinphoneException) { }
         _core.Stop();
         _core = null;
         _account = null;
@@ -279,7 +281,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         // and Iterate stops pumping.
         _idByCall.Clear();
         _callById.Clear();
-        LSPD.LoggingService.Instance.Listener.OnLogMessageWritten = null;
+        Linphone.LoggingService.Instance.Listener.OnLogMessageWritten = null;
         _logger?.Dispose();
         _logger = null;
         SetRegistration(RegistrationSnapshot.Disconnected);
@@ -333,7 +335,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         call.AcceptWithParams(p);
     }
 
-    public void Decline(string callId) => RequireCall(callId).Decline(LSPD.Reason.Declined);
+    public void Decline(string callId) => RequireCall(callId).Decline(Linphone.Reason.Declined);
 
     public void Hangup(string callId) => RequireCall(callId).Terminate();
 
@@ -343,7 +345,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         var s = call.State;
         // Other states are ignored silently. PausedByRemote is allowed so a call held by the far
         // end can also be held locally.
-        if (s == LSPD.CallState.StreamsRunning || s == LSPD.CallState.Connected || s == LSPD.CallState.PausedByRemote)
+        if (s == Linphone.CallState.StreamsRunning || s == Linphone.CallState.Connected || s == Linphone.CallState.PausedByRemote)
             call.Pause();
     }
 
@@ -351,7 +353,7 @@ public sealed class LinphoneSipEngine : ISipEngine
     {
         var call = RequireCall(callId);
         // Only a locally paused call is resumed; any other state is ignored.
-        if (call.State == LSPD.CallState.Paused) call.Resume();
+        if (call.State == Linphone.CallState.Paused) call.Resume();
     }
 
     public void SetMicrophoneMuted(string callId, bool muted) => RequireCall(callId).MicrophoneMuted = muted;
@@ -377,12 +379,12 @@ public sealed class LinphoneSipEngine : ISipEngine
     #endregion
 
     #region Callbacks (thread da aplicação)
-    private void OnCallStateChanged(LSPD.Core core, LSPD.Call call, LSPD.CallState state, string? message)
+    private void OnCallStateChanged(Linphone.Core core, Linphone.Call call, Linphone.CallState state, string? message)
     {
         // Also registers calls first seen here, such as incoming ones.
         var id = IdFor(call);
         // Released is the last state: both map entries are dropped and no event is raised.
-        if (state == LSPD.CallState.Released)
+        if (state == Linphone.CallState.Released)
         {
             _idByCall.Remove(call);
             _callById.Remove(id);
@@ -394,14 +396,14 @@ public sealed class LinphoneSipEngine : ISipEngine
         CallStateChanged?.Invoke(this, new CallStateEvent(
             id,
             phase.Value,
-            call.Dir == LSPD.CallDir.Incoming ? CallDirection.Incoming : CallDirection.Outgoing,
+            call.Dir == Linphone.CallDir.Incoming ? CallDirection.Incoming : CallDirection.Outgoing,
             remote?.AsStringUriOnly() ?? "",
             remote?.DisplayName ?? "",
             phase is CallPhase.Ended or CallPhase.Failed ? LinphoneMapping.ToEndReason(call.Reason, state) : CallEndReason.Normal,
             message ?? ""));
     }
 
-    private string IdFor(LSPD.Call call)
+    private string IdFor(Linphone.Call call)
     {
         if (_idByCall.TryGetValue(call, out var id)) return id;
         id = Guid.NewGuid().ToString("N");
@@ -410,7 +412,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         return id;
     }
 
-    private void OnAccountRegistrationStateChanged(LSPD.Core core, LSPD.Account account, LSPD.RegistrationState state, string? message)
+    private void OnAccountRegistrationStateChanged(Linphone.Core core, Linphone.Account account, Linphone.RegistrationState state, string? message)
     {
         if (!ReferenceEquals(account, _account)) return;   // conta obsoleta (re-registro)
         var error = account.ErrorInfo;
@@ -427,7 +429,7 @@ public sealed class LinphoneSipEngine : ISipEngine
         SetRegistration(new RegistrationSnapshot(status, msg));
     }
 
-    private static string Code(LSPD.ErrorInfo? e)
+    private static string Code(Linphone.ErrorInfo? e)
         => e is not null && e.ProtocolCode != 0 ? $" ({e.ProtocolCode} {e.Phrase})" : "";
 
     private void SetRegistration(RegistrationSnapshot s)
@@ -481,18 +483,18 @@ public sealed class LinphoneSipEngine : ISipEngine
         set { if (_core is not null) _core.MicGainDb = LinphoneMapping.VolumeToDb(value); }
     }
 
-    private static AudioDeviceInfo ToInfo(LSPD.AudioDevice d)
+    private static AudioDeviceInfo ToInfo(Linphone.AudioDevice d)
     {
         var caps = AudioDeviceCapability.None;
-        if (d.HasCapability(LSPD.AudioDeviceCapabilities.CapabilityRecord)) caps |= AudioDeviceCapability.Capture;
-        if (d.HasCapability(LSPD.AudioDeviceCapabilities.CapabilityPlay)) caps |= AudioDeviceCapability.Playback;
+        if (d.HasCapability(Linphone.AudioDeviceCapabilities.CapabilityRecord)) caps |= AudioDeviceCapability.Capture;
+        if (d.HasCapability(Linphone.AudioDeviceCapabilities.CapabilityPlay)) caps |= AudioDeviceCapability.Playback;
         return new AudioDeviceInfo(d.Id, d.DeviceName, caps, LinphoneMapping.IsHeadsetType(d.Type));
     }
     #endregion
 
-    private LSPD.Core RequireCore() => _core ?? throw new InvalidOperationException("Motor SIP não iniciado.");
-    private LSPD.Account RequireAccount() => _account ?? throw new InvalidOperationException("Nenhuma conta SIP configurada.");
-    private LSPD.Call RequireCall(string id)
+    private Linphone.Core RequireCore() => _core ?? throw new InvalidOperationException("Motor SIP não iniciado.");
+    private Linphone.Account RequireAccount() => _account ?? throw new InvalidOperationException("Nenhuma conta SIP configurada.");
+    private Linphone.Call RequireCall(string id)
         => _callById.TryGetValue(id, out var c) ? c : throw new InvalidOperationException("Chamada não encontrada.");
 
     public void Dispose() => Stop();
