@@ -77,7 +77,7 @@ public partial class App : Application
             try { startup.RepairPathIfEnabled(); } catch (Exception ex) { Debug.WriteLine($"[startup] {ex.Message}"); }
 
             // Autostart passa "--minimized" para ir direto para a bandeja.
-            var startMinimized = e.Args.Contains("--minimized", StringComparer.OrdinalIgnoreCase);
+            var startMinimized = e.Args.Contains(WindowsStartupManager.MinimizedArg, StringComparer.OrdinalIgnoreCase);
 
             var window = new MainWindow();
             var ui = new WpfUiServices(window);

@@ -79,7 +79,7 @@ public static partial class SipAddressing
         if (s.Contains('@') || s.StartsWith("sip", StringComparison.OrdinalIgnoreCase)) return true;
 
         // Pure phone-number-ish: only "0-9 * # +"
-        if (System.Linq.Enumerable.All(s, c => AllowedDialChars.Contains(c))) return true;
+        if (s.All(c => AllowedDialChars.Contains(c))) return true;
 
         // Directory extensions / usernames: word chars, dots, hyphens — reject anything
         // with spaces or other punctuation.

@@ -63,7 +63,7 @@ public sealed class ShellViewModel : ObservableObject
             // plain command parameter; anything else is ignored.
             if (p is AppSection section)
                 Section = section;
-            else if (System.Enum.TryParse<AppSection>(p?.ToString(), out var parsed))
+            else if (Enum.TryParse<AppSection>(p?.ToString(), out var parsed))
                 Section = parsed;
         });
         ToggleRegistrationCommand = new RelayCommand(ToggleRegistration, () => _engine.IsStarted);
@@ -107,7 +107,7 @@ public sealed class ShellViewModel : ObservableObject
         AppSection.Calls => Calls,
         AppSection.History => History,
         AppSection.Account => Account,
-        _ => (object)Dialer,
+        _ => Dialer,
     };
 
     public RegistrationSnapshot Registration
