@@ -6,7 +6,7 @@ namespace JalvoTia.Core.Services;
 
 /// <summary>
 /// Masks sensitive values (passwords, Digest HA1, SRTP keys, auth tokens) before
-/// anything is written to a log — so pjsip debug/TX/RX dumps can be retained without
+/// anything is written to a log — so the SIP stack's debug/TX/RX dumps can be retained without
 /// leaking credentials. Every secret-shaped field must be masked before a log line is
 /// emitted; regex masking is the primary control.
 /// </summary>

@@ -6,7 +6,7 @@ using JalvoTia.Core.Models;
 namespace JalvoTia.Core.Services;
 
 /// <summary>
-/// Pure SIP URI / dial-string semantics — platform-independent, no pjsip dependency,
+/// Pure SIP URI / dial-string semantics — platform-independent, no SIP stack dependency,
 /// so it is fully unit-testable.
 /// </summary>
 public static partial class SipAddressing
@@ -28,7 +28,7 @@ public static partial class SipAddressing
 
     // -- public API ------------------------------------------------------------
 
-    /// <summary>The <c>;transport=</c> token name used in reg_uri / proxy URIs.</summary>
+    /// <summary>The <c>;transport=</c> token name used in registrar / proxy URIs.</summary>
     public static string TransportParam(SipTransport t) => t switch
     {
         SipTransport.Tcp => "tcp",
@@ -88,7 +88,7 @@ public static partial class SipAddressing
 
     /// <summary>
     /// SIP identity URI, e.g. <c>"Reception" &lt;sip:200@pbx.local&gt;</c>. The display
-    /// name is always quoted, which tolerates embedded whitespace and lets pjsip parse the
+    /// name is always quoted, which tolerates embedded whitespace and lets the SIP stack parse the
     /// rest deterministically (no space-delimited ambiguity to mis-parse as display-name tokens).
     /// </summary>
     public static string BuildIdentity(SipAccountSettings s)
