@@ -42,7 +42,7 @@ internal static class SqliteNative
     public const int SQLITE_ROW = 100;
     public const int SQLITE_DONE = 101;
     /// <summary>
-    /// Only SQLITE_NULL is compared in the code shown.
+    /// Only SQLITE_NULL is compared, in SqliteRow.IsNull.
     /// </summary>
     public const int SQLITE_INTEGER = 1; // sqlite3_column_type() devolve exatamente estes.
     public const int SQLITE_NULL = 5;
